@@ -1,0 +1,9 @@
+namespace RenviNor.obviVik.Bootstrapper
+{
+    public enum CoreFileUpdateCheckType
+    {
+        Now,
+        EveryHour,
+        Daily
+    }
+}

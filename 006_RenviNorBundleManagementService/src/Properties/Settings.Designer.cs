@@ -1,0 +1,25 @@
+namespace RenviNor.BundleManagementService.Properties {
+    
+    
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "9.0.0.0")]
+    internal sealed class Settings : global::System.Configuration.ApplicationSettingsBase {
+        
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://bundles.example/OpenAPI/BundleRepositoryBrowserService.svc")]
+        public string RenviNor_BundleManagementService_BundleRepository_BundleRepositoryBrowserService {
+            get {
+                return ((string)(this["RenviNor_BundleManagementService_BundleRepository_BundleRepositoryBrowserService"]));
+            }
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Linq;
+using RenviNor.OSGi;
+using RenviNor.ConfigurationService;
+
+namespace RenviNor.DbConnectionFactoryService
+{
+    /// <summary>
+    /// Bundle activator: publishes the configured IDbConnectionFactoryService once a configuration
+    /// service can be read.
+    /// </summary>
+    public class Activator : IBundleActivator
+    {
+        #region Properties
+        public static IBundle Bundle
+        {
+            get;
+            private set;
+        }
+
+        public static IBundleContext Context
+        {
+            get;
+            private set;
+        }
+
+        public static ServiceTracker<IConfigurationService> ConfigurationServiceTracker
+        {
+            get;
+            private set;
+        }
+        #endregion
+
+        #region Start and Stop
+        /// <summary>
+        /// Context and Bundle are stored before anything else because RegisterConnectionFactory and
+        /// the factories read them statically.
+        /// </summary>
+        public void Start(IBundleContext context)
+        {
+            Context = context;
+            Bundle = context.Bundle;
+
+            ConfigurationServiceTracker = new ServiceTracker<IConfigurationService>(context);
+            // If configuration is not yet available, registration is deferred to the
+            // ServiceChanged handler instead of failing here.
+            if (ConfigurationServiceTracker.IsServiceAvailable)
+            {
+                RegisterConnectionFactory();
+            }
+            else
+            { 
+                context.ServiceChanged += context_ServiceChanged;
+            }
+        }
+
+        void context_ServiceChanged(object sender, ServiceEventArgs e)
+        {
+            // Matching is by substring of the simple type name, so any service type whose name
+            // contains it also triggers this check.
+            if (e.ServiceType.Contains(typeof(IConfigurationService).Name))
+            {
+                // The handler stays subscribed, so each later matching event while the service is
+                // available registers another factory.
+                if (ConfigurationServiceTracker.IsServiceAvailable)
+                {
+                    RegisterConnectionFactory();
+                }
+            }
+        }
+
+        private void RegisterConnectionFactory()
+        {
+            // The "DbConnectionFactory" setting holds a class name resolved through this bundle's
+            // class loader; empty or missing throws.
+            string type = ConfigurationServiceTracker.DefaultOrFirstService.Get(Bundle, "DbConnectionFactory", string.Empty);
+            if (!string.IsNullOrEmpty(type))
+            {
+                Type requestType = Bundle.LoadClass(type);
+                if (requestType != null)
+                {
+                    // If the loaded type does not implement IDbConnectionFactoryService, the cast
+                    // yields null and null is what gets registered.
+                    Context.AddService<IDbConnectionFactoryService>(System.Activator.CreateInstance(requestType) as IDbConnectionFactoryService);
+                }
+                else
+                { 
+                    throw new Exception(string.Format("Failed to load connection factory '{0}' from bundle '{1}'.", type, Bundle.SymbolicName));
+                }
+            }
+            else
+            {
+                throw new Exception(string.Format("Do not define connection factory in the Bundle.config of bundle '{0}'.", Bundle.SymbolicName));
+            }
+        }
+
+        public void Stop(IBundleContext context)
+        {
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,7 @@
+using System;
+
+namespace RenviNor.WebServiceWrapperService {
+	public class ServiceObject : MarshalByRefObject {
+
+	}
+}
