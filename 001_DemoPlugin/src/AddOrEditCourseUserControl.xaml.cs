@@ -1,12 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using RenviNor.OSGi;
-using RenviNor.WpfShellPlugin.Utility;
 using RenviNor.ConfigurationService;
-using RenviNor.WpfShellPlugin;
-using RenviNor.PermissionService.Services;
 using GalaSoft.MvvmLight.Messaging;
-using DemoPlugin.ViewModels;
 using System.Reflection.Emit;
 using System.Data.SqlClient;
 using RenviNor.DbConnectionFactoryService;

@@ -1,13 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
-using RenviNor.WpfShellPlugin.Utility;
 using RenviNor.OSGi;
 using RenviNor.ConfigurationService;
-using RenviNor.PermissionService.Services;
-using FirstFloor.ModernUI.Presentation;
 using System.Data.SqlClient;
 using GalaSoft.MvvmLight.Messaging;
-using DemoPlugin.ViewModels;
 using RenviNor.DbConnectionFactoryService;
 using DemoPlugin.Model;
 
