@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<% ((RenviNor.OSGi.WebExtension.IBundleRuntimeHttpHost)Context.ApplicationInstance).RestartAppDomain(w => w.Write("restarting")); %>
