@@ -20,11 +20,18 @@ namespace RenviNor.Tests
         private readonly Process _process;
         private readonly CookieContainer _cookies = new CookieContainer();
 
-        public WebHost(Action<string> lay = null, bool repository = false)
+        /// <summary>
+        /// With layRepository, the repository stand-in is served too, from a copy whose data folder
+        /// layRepository fills.
+        /// </summary>
+        public WebHost(Action<string> lay = null, Action<string> layRepository = null)
         {
             Root = TestBundles.NewBase();
+            Port = FreePort();
+            RepositoryPort = FreePort();
             File.Copy(Path.Combine(Top, "web", "Global.asax"), Path.Combine(Root, "Global.asax"));
-            File.Copy(Path.Combine(Top, "web", "Web.config"), Path.Combine(Root, "Web.config"));
+            File.WriteAllText(Path.Combine(Root, "Web.config"),
+                File.ReadAllText(Path.Combine(Top, "web", "Web.config")).Replace("127.0.0.1:8081", "127.0.0.1:" + RepositoryPort));
             CopyFolder(Path.Combine(Top, "web", "bin"), Path.Combine(Root, "bin"));
             foreach (var page in Directory.GetFiles(Path.Combine(Top, "tests", "WebHost")))
             {
@@ -34,17 +41,21 @@ namespace RenviNor.Tests
             {
                 lay(Root);
             }
-            Port = FreePort();
             var start = new ProcessStartInfo("bash", Path.Combine(Top, "start.sh")) { UseShellExecute = false };
             start.EnvironmentVariables["WEB_ROOT"] = Root;
             start.EnvironmentVariables["RUN_DIR"] = Path.Combine(Root, "run");
             start.EnvironmentVariables["PORT"] = Port.ToString();
             start.EnvironmentVariables["FCGI_PORT"] = FreePort().ToString();
-            start.EnvironmentVariables["REPO_PORT"] = (RepositoryPort = FreePort()).ToString();
+            start.EnvironmentVariables["REPO_PORT"] = RepositoryPort.ToString();
             start.EnvironmentVariables["REPO_FCGI_PORT"] = FreePort().ToString();
-            if (!repository)
+            start.EnvironmentVariables["REPO_ROOT"] = Path.Combine(Root, "repository");
+            if (layRepository != null)
             {
-                start.EnvironmentVariables["REPO_ROOT"] = Path.Combine(Root, "none");
+                string repository = Path.Combine(Root, "repository");
+                CopyFolder(Path.Combine(Top, "stubs", "BundleRepository", "bin"), Path.Combine(repository, "bin"));
+                File.Copy(Path.Combine(Top, "stubs", "BundleRepository", "Web.config"), Path.Combine(repository, "Web.config"));
+                File.Copy(Path.Combine(Top, "stubs", "BundleRepository", "BundleRepositoryBrowserService.asmx"), Path.Combine(repository, "BundleRepositoryBrowserService.asmx"));
+                layRepository(Path.Combine(repository, "data"));
             }
             _process = Process.Start(start);
             for (int i = 0; i < 120 && (Get("/Global.asax", false) ?? "Bad Gateway").Contains("Bad Gateway"); i++)

@@ -4,7 +4,7 @@ using System.IO;
 using System.Collections.Generic;
 using ICSharpCode.SharpZipLib.Zip;
 
-namespace RenviNor.AppCenterPlugin
+namespace RenviNor.OpenAPI.Facility
 {
     /// <summary>
     /// 压缩文件辅助方法集合。
@@ -152,9 +152,9 @@ namespace RenviNor.AppCenterPlugin
         private static bool IsInsideFolder(string folder, string path)
         {
             string basePath = Path.GetFullPath((folder + "\\").Replace("\\ ", "\\"));
-            if (!basePath.EndsWith("\\"))
+            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                basePath += "\\";
+                basePath += Path.DirectorySeparatorChar;
             }
             return Path.GetFullPath(path).StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
