@@ -1,13 +1,20 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Linq;
 using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using System.Web.WebPages.Razor;
+using RenviNor.OSGi.MvcWebExtension;
 
 namespace RenviNor.OSGi.WebExtension
 {
     /// <summary>
     /// The HttpApplication of web/Global.asax: starts the bundle runtime on the application's base
-    /// directory when the application starts and stops it when the application ends.
+    /// directory when the application starts and stops it when the application ends. Requests to
+    /// {plugin}/{controller}/{action}/{id} reach the MVC controllers and views of the bundle whose
+    /// SymbolicName is the plugin value.
     /// </summary>
     public class BundleRuntimeHttpHost : HttpApplication, IBundleRuntimeHttpHost
     {
@@ -15,7 +22,19 @@ namespace RenviNor.OSGi.WebExtension
 
         protected virtual void Application_Start(object sender, EventArgs e)
         {
-            new BundleRuntime(AppDomain.CurrentDomain.BaseDirectory).Start();
+            var runtime = new BundleRuntime(AppDomain.CurrentDomain.BaseDirectory);
+            runtime.Start();
+            ViewEngines.Engines.Add(new BundleRuntimeViewEngine());
+            ControllerBuilder.Current.SetControllerFactory(new BundleControllerFactory());
+            RouteTable.Routes.MapRoute("Bundle", "{plugin}/{controller}/{action}/{id}", new { action = "Index", id = UrlParameter.Optional });
+            // Razor views compile against the bundles' assemblies, which are not in web/bin.
+            RazorBuildProvider.CodeGenerationStarted += (provider, args) =>
+            {
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.Location.StartsWith(runtime.PluginsFolder)))
+                {
+                    ((RazorBuildProvider)provider).AssemblyBuilder.AddAssemblyReference(assembly);
+                }
+            };
         }
 
         protected virtual void Application_End(object sender, EventArgs e)
