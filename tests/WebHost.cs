@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace RenviNor.Tests
@@ -135,6 +136,24 @@ namespace RenviNor.Tests
                     return text;
                 }
             }
+        }
+
+        /// <summary>
+        /// Posts a page back with its hidden fields (view state, event validation) and the given
+        /// name/value pairs.
+        /// </summary>
+        public string PostBack(string path, string page, params string[] fields)
+        {
+            var form = new NameValueCollection();
+            foreach (Match hidden in Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
+            {
+                form[WebUtility.HtmlDecode(hidden.Groups[1].Value)] = WebUtility.HtmlDecode(hidden.Groups[2].Value);
+            }
+            for (int i = 0; i < fields.Length; i += 2)
+            {
+                form[fields[i]] = fields[i + 1];
+            }
+            return Get(path, form: form);
         }
 
         public static int FreePort()
