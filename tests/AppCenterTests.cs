@@ -17,7 +17,7 @@ namespace RenviNor.Tests
         {
             foreach (var bundle in Directory.GetDirectories(Path.Combine(WebHost.Top, "web", "Plugins"), "RenviNor.*"))
             {
-                WebHost.CopyFolder(bundle, Path.Combine(root, "Plugins", Path.GetFileName(bundle)));
+                RenviNor.OSGi.BundleRuntime.CopyFolder(bundle, Path.Combine(root, "Plugins", Path.GetFileName(bundle)));
             }
             TestBundles.Lay(root, "Disposable");
         }, data =>

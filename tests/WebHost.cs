@@ -33,7 +33,7 @@ namespace RenviNor.Tests
             File.Copy(Path.Combine(Top, "web", "Global.asax"), Path.Combine(Root, "Global.asax"));
             File.WriteAllText(Path.Combine(Root, "Web.config"),
                 File.ReadAllText(Path.Combine(Top, "web", "Web.config")).Replace("127.0.0.1:8081", "127.0.0.1:" + RepositoryPort));
-            CopyFolder(Path.Combine(Top, "web", "bin"), Path.Combine(Root, "bin"));
+            RenviNor.OSGi.BundleRuntime.CopyFolder(Path.Combine(Top, "web", "bin"), Path.Combine(Root, "bin"));
             foreach (var page in Directory.GetFiles(Path.Combine(Top, "tests", "WebHost")))
             {
                 File.Copy(page, Path.Combine(Root, Path.GetFileName(page)));
@@ -53,7 +53,7 @@ namespace RenviNor.Tests
             if (layRepository != null)
             {
                 string repository = Path.Combine(Root, "repository");
-                CopyFolder(Path.Combine(Top, "stubs", "BundleRepository", "bin"), Path.Combine(repository, "bin"));
+                RenviNor.OSGi.BundleRuntime.CopyFolder(Path.Combine(Top, "stubs", "BundleRepository", "bin"), Path.Combine(repository, "bin"));
                 File.Copy(Path.Combine(Top, "stubs", "BundleRepository", "Web.config"), Path.Combine(repository, "Web.config"));
                 File.Copy(Path.Combine(Top, "stubs", "BundleRepository", "BundleRepositoryBrowserService.asmx"), Path.Combine(repository, "BundleRepositoryBrowserService.asmx"));
                 layRepository(Path.Combine(repository, "data"));
@@ -70,19 +70,6 @@ namespace RenviNor.Tests
         public int Port { get; private set; }
 
         public int RepositoryPort { get; private set; }
-
-        public static void CopyFolder(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (var file in Directory.GetFiles(source))
-            {
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
-            }
-            foreach (var folder in Directory.GetDirectories(source))
-            {
-                CopyFolder(folder, Path.Combine(target, Path.GetFileName(folder)));
-            }
-        }
 
         /// <summary>
         /// GETs a page (keeping cookies); with form fields, POSTs them. Null when nothing answers.

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Http;
 using RenviNor.OSGi;
@@ -26,15 +24,6 @@ namespace RenviNor.Tests
             ChannelServices.RegisterChannel(new HttpClientChannel(), false);
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static string Call(int port, string name)
         {
             var proxy = (EchoService)System.Activator.GetObject(typeof(EchoService), string.Format("http://127.0.0.1:{0}/{1}", port, name));
@@ -44,7 +33,7 @@ namespace RenviNor.Tests
         [Fact]
         public void ADeclaredServiceIsCalledOverRemotingUntilItsBundleStops()
         {
-            int port = FreePort();
+            int port = WebHost.FreePort();
             string baseDir = TestBundles.NewBase();
             TestBundles.Lay(baseDir, "RenviNor.WebServiceWrapperService", activator: typeof(RenviNor.WebServiceWrapperService.Activator),
                 assemblies: typeof(IWebServiceWrapperService).Assembly.Location);
@@ -69,7 +58,7 @@ namespace RenviNor.Tests
         [Fact]
         public void WrappingTheSameNameAndPortTwiceThrows()
         {
-            int port = FreePort();
+            int port = WebHost.FreePort();
             using (var service = new RemotingWebServiceWrapperService())
             {
                 service.WrapWebService(port, "Twice", typeof(EchoService));

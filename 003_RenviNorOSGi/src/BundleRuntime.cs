@@ -153,7 +153,7 @@ namespace RenviNor.OSGi
             });
         }
 
-        private static void CopyFolder(string source, string target)
+        internal static void CopyFolder(string source, string target)
         {
             Directory.CreateDirectory(target);
             foreach (var file in Directory.GetFiles(source))
