@@ -70,7 +70,6 @@ namespace RenviNor.OSGi
             State = BundleRuntimeState.STARTED;
             FileLogUtility.Info(string.Format("The runtime started {0} of {1} bundles in '{2}'.",
                 Framework.Bundles.Count(b => b.State == BundleState.Active), Framework.Bundles.Count, PluginsFolder));
-            Framework.EventManager.DispatchFrameworkEvent(this, new FrameworkEventArgs { EventType = FrameworkEventType.Started });
         }
 
         public void Stop()

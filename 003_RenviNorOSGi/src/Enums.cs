@@ -38,7 +38,6 @@ namespace RenviNor.OSGi
 
     public enum FrameworkEventType
     {
-        Started,
         Stopped
     }
 
