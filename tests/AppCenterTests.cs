@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -15,16 +16,35 @@ namespace RenviNor.Tests
     {
         public readonly WebHost Host = new WebHost(root =>
         {
-            foreach (var bundle in Directory.GetDirectories(Path.Combine(WebHost.Top, "web", "Plugins"), "RenviNor.*"))
-            {
-                RenviNor.OSGi.BundleRuntime.CopyFolder(bundle, Path.Combine(root, "Plugins", Path.GetFileName(bundle)));
-            }
+            LayBundles(root);
             TestBundles.Lay(root, "Disposable");
         }, data =>
         {
             Directory.CreateDirectory(data);
             File.Copy(Path.Combine(WebHost.Top, "stubs", "BundleRepository", "data", "HelloWorldPlugin2_1.0.0.0.zip"), Path.Combine(data, "HelloWorldPlugin2_1.0.0.0.zip"));
         });
+
+        public static void LayBundles(string root)
+        {
+            foreach (var bundle in Directory.GetDirectories(Path.Combine(WebHost.Top, "web", "Plugins"), "RenviNor.*"))
+            {
+                RenviNor.OSGi.BundleRuntime.CopyFolder(bundle, Path.Combine(root, "Plugins", Path.GetFileName(bundle)));
+            }
+        }
+
+        public void Dispose()
+        {
+            Host.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The web host with the built bundles and a repository of 21 bundles, B01 to B21.
+    /// </summary>
+    public sealed class LargeRepositoryHost : IDisposable
+    {
+        public readonly WebHost Host = new WebHost(AppCenterHost.LayBundles,
+            BundleManagementServiceTests.Repository(Enumerable.Range(1, 21).SelectMany(i => new[] { "B" + i.ToString("00"), "1.0.0.0" }).ToArray()));
 
         public void Dispose()
         {
@@ -34,8 +54,8 @@ namespace RenviNor.Tests
 
     public class AppCenterTests : IClassFixture<AppCenterHost>
     {
-        private const string Management = "/Plugins/RenviNor.AppCenterPlugin/BundleManagement.aspx";
-        private const string Browser = "/Plugins/RenviNor.AppCenterPlugin/BundleRepositoryBrowser.aspx";
+        public const string Management = "/Plugins/RenviNor.AppCenterPlugin/BundleManagement.aspx";
+        public const string Browser = "/Plugins/RenviNor.AppCenterPlugin/BundleRepositoryBrowser.aspx";
         private readonly WebHost _host;
 
         public AppCenterTests(AppCenterHost fixture)
@@ -47,7 +67,7 @@ namespace RenviNor.Tests
         /// The name of a control (or a link button's postback target) in the page's row of the
         /// bundle, or anywhere in the page; null when there is none.
         /// </summary>
-        private static string Control(string page, string row, string control)
+        public static string Control(string page, string row, string control)
         {
             string scope = row == null ? page : Regex.Match(page, "<tr>(?:(?!</tr>).)*<td>" + row + "</td>(?:(?!</tr>).)*</tr>", RegexOptions.Singleline).Value;
             Match name = Regex.Match(scope, "(?:name=\"|&#39;)([^\"&]*\\$" + control + ")(?:\"|&#39;)");
@@ -57,6 +77,30 @@ namespace RenviNor.Tests
         private string Click(string path, string page, string imageButton)
         {
             return _host.PostBack(path, page, imageButton + ".x", "1", imageButton + ".y", "1");
+        }
+
+        /// <summary>
+        /// Polls the progress service as the page's script does, until an item reaches 100.
+        /// </summary>
+        public static string Progress(WebHost host)
+        {
+            string progress = "";
+            for (int i = 0; i < 60 && !progress.Contains("\\\"Percentage\\\":100"); i++)
+            {
+                Thread.Sleep(500);
+                var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + host.Port + "/Plugins/RenviNor.AppCenterPlugin/Model/QueryProgressService.asmx/QueryProgressItem");
+                request.Method = "POST";
+                request.ContentType = "application/json; charset=utf-8";
+                using (var body = request.GetRequestStream())
+                {
+                    body.Write(new byte[] { (byte)'{', (byte)'}' }, 0, 2);
+                }
+                using (var reader = new StreamReader(request.GetResponse().GetResponseStream()))
+                {
+                    progress += reader.ReadToEnd();
+                }
+            }
+            return progress;
         }
 
         [Fact]
@@ -74,6 +118,7 @@ namespace RenviNor.Tests
             Assert.Contains("<span id=\"Label_applicationCount\">8</span>", page);
             Assert.Contains("<td>RenviNor.PageFlowService</td><td>1.0.0.0</td><td>启动</td>", page);
             Assert.DoesNotContain("RenviNor.AppCenterPlugin", page);
+            Assert.Contains(">1 &lt; 2<", _host.Get(Management + "?Message=1%20%3C%202"));
 
             string next = _host.PostBack(Management, page, "__EVENTTARGET", Control(page, null, "LinkButton_Next"));
             Assert.Contains("<td>RenviNor.AppCenterPlugin</td>", next);
@@ -136,28 +181,58 @@ namespace RenviNor.Tests
 
             string installing = _host.PostBack(Browser, page, selected, "on", "InstallImageButton.x", "1", "InstallImageButton.y", "1");
             Assert.Contains("queryProgress();", installing);
-            string progress = "";
-            for (int i = 0; i < 60 && !progress.Contains("\\\"Percentage\\\":100"); i++)
-            {
-                Thread.Sleep(500);
-                var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + _host.Port + "/Plugins/RenviNor.AppCenterPlugin/Model/QueryProgressService.asmx/QueryProgressItem");
-                request.Method = "POST";
-                request.ContentType = "application/json; charset=utf-8";
-                using (var body = request.GetRequestStream())
-                {
-                    body.Write(new byte[] { (byte)'{', (byte)'}' }, 0, 2);
-                }
-                using (var reader = new StreamReader(request.GetResponse().GetResponseStream()))
-                {
-                    progress += reader.ReadToEnd();
-                }
-            }
+            string progress = Progress(_host);
             Assert.Contains("\\\"Percentage\\\":5", progress);
             Assert.Contains("\\\"Percentage\\\":100", progress);
 
             string rebound = _host.PostBack(Browser, installing, "__EVENTTARGET", "ReBindDataButton", "ReBindDataButton", "刷新");
             Assert.Contains("<span id=\"Label_applicationCount\">0</span>", rebound);
             Assert.Contains("<td>M1</td>", Click(Browser, rebound, "GoToMainPage"));
+        }
+    }
+
+    public class RepositoryBrowserTests : IClassFixture<LargeRepositoryHost>
+    {
+        private const string Browser = AppCenterTests.Browser;
+        private readonly WebHost _host;
+
+        public RepositoryBrowserTests(LargeRepositoryHost fixture)
+        {
+            _host = fixture.Host;
+        }
+
+        [Fact]
+        public void NextLastAndBackPageThroughTheRepository()
+        {
+            string page = _host.Get(Browser);
+            Assert.Contains(">B10<", page);
+
+            string next = _host.PostBack(Browser, page, "__EVENTTARGET", AppCenterTests.Control(page, null, "LinkButton_Next"));
+            Assert.Contains(">B11<", next);
+            string last = _host.PostBack(Browser, next, "__EVENTTARGET", AppCenterTests.Control(next, null, "LinkButton_Last"));
+            Assert.Contains(">B21<", last);
+            string back = _host.PostBack(Browser, last, "__EVENTTARGET", AppCenterTests.Control(last, null, "LinkButton_Back"));
+            Assert.Contains(">B20<", back);
+        }
+
+        [Fact]
+        public void AnInstallationThatFailsEndsItsProgressAndTheHostGoesOn()
+        {
+            string page = _host.Get(Browser);
+            string selected = Regex.Match(page, "name=\"([^\"]*SelectedCheckBox)\"").Groups[1].Value;
+            string broken = Path.Combine(_host.Root, "repository", "data", "Broken.zip");
+            File.WriteAllText(broken, "not a zip");
+            try
+            {
+                _host.PostBack(Browser, page, selected, "on", "InstallImageButton.x", "1", "InstallImageButton.y", "1");
+
+                Assert.Contains("\\\"Failed\\\":true", AppCenterTests.Progress(_host));
+                Assert.Contains("<h1>应用中心</h1>", _host.Get("/Plugins/RenviNor.AppCenterPlugin/default.aspx"));
+            }
+            finally
+            {
+                File.Delete(broken);
+            }
         }
     }
 }

@@ -4,8 +4,13 @@ using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading;
 using RenviNor.BundleManagementService;
 using RenviNor.BundleManagementService.BundleRepository;
+using RenviNor.BundleManagementService.Impl;
 using RenviNor.OpenAPI.Facility;
 using RenviNor.OSGi;
 using Xunit;
@@ -56,7 +61,7 @@ namespace RenviNor.Tests
         /// <summary>
         /// Lays each bundle in a folder and zips its content into the repository's data folder.
         /// </summary>
-        private static Action<string> Repository(params string[] bundlesAndVersions)
+        public static Action<string> Repository(params string[] bundlesAndVersions)
         {
             return data =>
             {
@@ -105,13 +110,13 @@ namespace RenviNor.Tests
         [Fact]
         public void RepositoryBundlesLeaveOutThoseInstalledAndMarkNewVersionsFirst()
         {
-            using (var host = new WebHost(layRepository: Repository("Same", "1.0.0.0", "Older", "2.0.0.0", "Absent", "1.0.0.0", "Newer", "1.0.0.0")))
+            using (var host = new WebHost(layRepository: Repository("Same", "1.0.0.0", "Older", "2.0.0.0", "Absent", "1.0.0.0", "Newer", "1.0.0.0", "Tenth", "1.0.0.10")))
             {
-                var runtime = Start(host, "Same", "1.0.0.0", "Older", "1.0.0.0", "Newer", "2.0.0.0");
+                var runtime = Start(host, "Same", "1.0.0.0", "Older", "1.0.0.0", "Newer", "2.0.0.0", "Tenth", "1.0.0.9");
 
                 var bundles = runtime.GetFirstOrDefaultService<IBundleManagementService>().GetRepositoryBundles();
 
-                Assert.Equal(new[] { "Older:True", "Absent:False" }, bundles.Select(b => b.SymbolicName + ":" + b.HasNewVersion));
+                Assert.Equal(new[] { "Older:True", "Tenth:True", "Absent:False" }, bundles.Select(b => b.SymbolicName + ":" + b.HasNewVersion));
                 runtime.Stop();
             }
         }
@@ -155,6 +160,45 @@ namespace RenviNor.Tests
         }
 
         [Fact]
+        public void ADownloadOfUnknownLengthIsSavedWhole()
+        {
+            int port = WebHost.FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            byte[] content = Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray();
+            var serving = new Thread(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var response = listener.GetContext().Response;
+                    response.SendChunked = true;
+                    try
+                    {
+                        response.OutputStream.Write(content, 0, content.Length);
+                        response.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            });
+            serving.Start();
+            string saved = Path.Combine(TestBundles.NewBase(), "chunked.zip");
+            var report = new Report();
+
+            typeof(BundleManagementServiceImpl).GetMethod("Download", BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new[] { typeof(int), typeof(int), typeof(string), typeof(string), typeof(string), typeof(string), typeof(IInstallationProgressReport) }, null)
+                .Invoke(FormatterServices.GetUninitializedObject(typeof(BundleManagementServiceImpl)),
+                    new object[] { 10, 60, "Chunked", "1.0.0.0", "http://127.0.0.1:" + port + "/chunked.zip", saved, report });
+
+            serving.Join();
+            listener.Stop();
+            Assert.Equal(content, File.ReadAllBytes(saved));
+            Assert.All(report.Items, i => Assert.InRange(i.Percentage, 10, 70));
+        }
+
+        [Fact]
         public void ZipFilesMakesAZipThatUnZipFilesRestoresAndEntriesOutsideTheFolderAreSkipped()
         {
             string folder = Path.Combine(TestBundles.NewBase(), "content");
@@ -166,6 +210,9 @@ namespace RenviNor.Tests
             ZipUtil.UnZipFiles(Path.Combine(folder, "content.zip"), target, null, false);
 
             Assert.Equal("A", File.ReadAllText(Path.Combine(target, "content", "sub", "a.txt")));
+            string absolute = Path.Combine(TestBundles.NewBase(), "absolute.zip");
+            ZipUtil.ZipFiles(folder, absolute, null);
+            Assert.True(File.Exists(absolute));
 
             string evil = Path.Combine(TestBundles.NewBase(), "evil.zip");
             using (var archive = ZipFile.Open(evil, ZipArchiveMode.Create))

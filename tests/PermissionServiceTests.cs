@@ -10,7 +10,7 @@ namespace RenviNor.Tests
 {
     public class PermissionServiceTests
     {
-        private const string Declaration = "<Extension Point=\"RenviNor.PermissionService\">"
+        private const string Declaration = "<Extension Point=\"RenviNor.PermissionService\"><!-- 权限 -->"
             + "<PermissionGroup Id=\"Courses\" Name=\"课程\"><Permission Id=\"View\" Name=\"查看\" />"
             + "<PermissionGroup Id=\"Edit\" Name=\"编辑\"><Permission Id=\"Add\" Name=\"添加\" /><Permission Id=\"NoName\" /></PermissionGroup>"
             + "<PermissionGroup Name=\"NoId\"><Permission Id=\"Hidden\" Name=\"隐藏\" /></PermissionGroup></PermissionGroup>"

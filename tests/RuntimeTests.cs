@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using RenviNor.OSGi;
 using RenviNor.OSGi.Core.Service;
 using Xunit;
@@ -147,6 +148,7 @@ namespace RenviNor.Tests
             Type asker = runtime.Framework.Bundles.GetBundleBySymbolicName("H").LoadClass("LibH.Asker");
 
             Assert.Equal(42, asker.GetMethod("Ask").Invoke(null, null));
+            Assert.Equal("LibG", GlobalAssemblyPathInitializer.LoadFromGlobal(new AssemblyName("LibG")).GetName().Name);
             runtime.Stop();
         }
 

@@ -56,7 +56,7 @@ namespace RenviNor.Tests
         }
 
         [Fact]
-        public void WrappingTheSameNameAndPortTwiceThrows()
+        public void WrappingTheSameNameAndPortTwiceThrowsAndOtherNamesShareThePort()
         {
             int port = WebHost.FreePort();
             using (var service = new RemotingWebServiceWrapperService())
@@ -64,6 +64,10 @@ namespace RenviNor.Tests
                 service.WrapWebService(port, "Twice", typeof(EchoService));
                 Assert.Throws<Exception>(() => service.WrapWebService(port, "Twice", typeof(EchoService)));
                 Assert.Throws<Exception>(() => service.WrapWebService(port, "NotRemotable", typeof(string)));
+
+                service.WrapWebService(port, "Other", typeof(EchoService));
+                service.UnWrapWebService(port, "Twice");
+                Assert.Equal("echo hi", Call(port, "Other"));
             }
         }
     }

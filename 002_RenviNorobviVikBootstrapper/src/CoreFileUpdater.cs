@@ -295,6 +295,8 @@ namespace RenviNor.obviVik.Bootstrapper
                     {
                         case BundleCoreFileType.OSGi:
                         case BundleCoreFileType.WebExtension:
+                        case BundleCoreFileType.MvcWebExtension:
+                        case BundleCoreFileType.obviVikBootstrap:
                         case BundleCoreFileType.License:
                         case BundleCoreFileType.PageFlowService:
                         case BundleCoreFileType.BundleRepositoryOpenAPI:
@@ -308,8 +310,9 @@ namespace RenviNor.obviVik.Bootstrapper
 
                 return toBeUpdatedCoreFiles;
             }
-            catch
+            catch(Exception ex)
             {
+                LogError("Exception occurs while GetToBeUpdatedCoreFiles() executing, the message is: " + ex.Message);
             }
 
             return toBeUpdatedCoreFiles;

@@ -103,7 +103,7 @@ namespace RenviNor.OSGi
             {
                 FileLogUtility.Warn(string.Format("由于加载程序集'{0},Version={1}'失败, 尝试使用Global路径下的程序集'{2},Version={3}'来替换.",
                                                   assemblyName.FullName,
-                                                  assemblyName.Version.ToString(),
+                                                  assemblyName.Version,
                                                   destAssemblyName.FullName,
                                                   destAssemblyName.Version.ToString()));
                 return Assembly.Load(destAssemblyName);

@@ -171,7 +171,7 @@ namespace RenviNor.AppCenterPlugin
             bool errorMsgExist = !string.IsNullOrEmpty(_errorMsg);
             if (errorMsgExist)
             {
-                Label_errorMessage.Text = _errorMsg;
+                Label_errorMessage.Text = HttpUtility.HtmlEncode(_errorMsg);
             }
             Image_errorMessage.Visible = errorMsgExist;
             Label_errorMessage.Visible = errorMsgExist;
@@ -209,7 +209,7 @@ namespace RenviNor.AppCenterPlugin
 
         protected void LinkButton_Last_Click(object sender, EventArgs e)
         {
-            _currentPageIndex = GridView_applicationInfo.PageCount;
+            _currentPageIndex = GridView_applicationInfo.PageCount - 1;
             this.SetCurrentPageIndex(_currentPageIndex);
         }
 

@@ -60,6 +60,7 @@ namespace RenviNor.AppCenterPlugin
                 this.BindBundleDatas();
             }
             else ShowOrHideGoToMainPageButton();
+            _currentPageIndex = BundlesGridView.PageIndex;
         }
 
         private void ShowOrHideGoToMainPageButton()
@@ -124,7 +125,7 @@ namespace RenviNor.AppCenterPlugin
 
         protected void LinkButton_Last_Click(object sender, EventArgs e)
         {
-            _currentPageIndex = BundlesGridView.PageCount;
+            _currentPageIndex = BundlesGridView.PageCount - 1;
             this.SetCurrentPageIndex(_currentPageIndex);
         }
 
@@ -206,20 +207,29 @@ namespace RenviNor.AppCenterPlugin
             InstallationTaskParameter parameter = state as InstallationTaskParameter;
             HttpApplicationState application = parameter.Application;
             List<RequestBundle> requestBundles = parameter.RequestBundles;
-            IBundleManagementService bundleManagementService = Activator.BundleManagementService;
-            if (bundleManagementService == null)
+            try
             {
-                throw new ServiceNotAvailableException(
-                    typeof(IBundleManagementService).FullName,
-                    Activator.Bundle);
-            }
-
-            if (!BundleInstallationLock.IsBundleInstallationInProgress(application))
-            {
-                using (BundleInstallationLock installingLock = new BundleInstallationLock(application))
+                IBundleManagementService bundleManagementService = Activator.BundleManagementService;
+                if (bundleManagementService == null)
                 {
-                     bundleManagementService.InstallBundles(requestBundles, new WebAppCenterInstallationProgressReport());
+                    throw new ServiceNotAvailableException(
+                        typeof(IBundleManagementService).FullName,
+                        Activator.Bundle);
                 }
+
+                if (!BundleInstallationLock.IsBundleInstallationInProgress(application))
+                {
+                    using (BundleInstallationLock installingLock = new BundleInstallationLock(application))
+                    {
+                         bundleManagementService.InstallBundles(requestBundles, new WebAppCenterInstallationProgressReport());
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // An exception on this thread would end the whole process: it ends the installation
+                // and its progress instead.
+                QueryProgressService.UpdateProgressItem(new ProgressReportItem { Title = string.Empty, Message = ex.Message, Failed = true, Percentage = 100 });
             }
         }
 

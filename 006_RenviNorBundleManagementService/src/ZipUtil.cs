@@ -25,27 +25,31 @@ namespace RenviNor.OpenAPI.Facility
             TrimLength++; //减去父文件夹的长度 
             FileStream ostream;
             byte[] obuffer;
-            string outPath = inputFolderPath + "\\" + outputPathAndFile;
-            ZipOutputStream oZipStream = new ZipOutputStream(File.Create(outPath)); //创建zip流
-            if (password != null && password != String.Empty)
-                oZipStream.Password = password;
-            oZipStream.SetLevel(9); //设置压缩级别
-            ZipEntry oZipEntry;
-            foreach (string Fil in ar) //遍历文件集合 
+            string outPath = Path.Combine(inputFolderPath, outputPathAndFile);
+            using (ZipOutputStream oZipStream = new ZipOutputStream(File.Create(outPath))) //创建zip流
             {
-                oZipEntry = new ZipEntry(Fil.Remove(0, TrimLength));//去掉父路径，生成新的文件相对路径。 
-                oZipStream.PutNextEntry(oZipEntry); //创建zip实体。 
-                if (!Fil.EndsWith("/"))
+                if (password != null && password != String.Empty)
+                    oZipStream.Password = password;
+                oZipStream.SetLevel(9); //设置压缩级别
+                ZipEntry oZipEntry;
+                foreach (string Fil in ar) //遍历文件集合 
                 {
-                    ostream = File.OpenRead(Fil); //读取 
-                    obuffer = new byte[ostream.Length];
-                    ostream.Read(obuffer, 0, obuffer.Length);
-                    ostream.Close();
-                    oZipStream.Write(obuffer, 0, obuffer.Length);//压缩写入 
+                    oZipEntry = new ZipEntry(Fil.Remove(0, TrimLength));//去掉父路径，生成新的文件相对路径。 
+                    oZipStream.PutNextEntry(oZipEntry); //创建zip实体。 
+                    if (!Fil.EndsWith("/"))
+                    {
+                        using (ostream = File.OpenRead(Fil)) //读取 
+                        {
+                            obuffer = new byte[ostream.Length];
+                            ostream.Read(obuffer, 0, obuffer.Length);
+                            ostream.Close();
+                        }
+                        oZipStream.Write(obuffer, 0, obuffer.Length);//压缩写入 
+                    }
                 }
+                oZipStream.Finish();
+                oZipStream.Close();
             }
-            oZipStream.Finish();
-            oZipStream.Close();
         }
 
         /// <summary>

@@ -60,10 +60,10 @@ namespace RenviNor.DbConnectionFactoryService
             // contains it also triggers this check.
             if (e.ServiceType.Contains(typeof(IConfigurationService).Name))
             {
-                // The handler stays subscribed, so each later matching event while the service is
-                // available registers another factory.
+                // The handler leaves once the factory is registered, so it is registered once.
                 if (ConfigurationServiceTracker.IsServiceAvailable)
                 {
+                    Context.ServiceChanged -= context_ServiceChanged;
                     RegisterConnectionFactory();
                 }
             }
@@ -77,10 +77,10 @@ namespace RenviNor.DbConnectionFactoryService
             if (!string.IsNullOrEmpty(type))
             {
                 Type requestType = Bundle.LoadClass(type);
-                if (requestType != null)
+                // A type that does not implement IDbConnectionFactoryService fails as one that
+                // does not load.
+                if (requestType != null && typeof(IDbConnectionFactoryService).IsAssignableFrom(requestType))
                 {
-                    // If the loaded type does not implement IDbConnectionFactoryService, the cast
-                    // yields null and null is what gets registered.
                     Context.AddService<IDbConnectionFactoryService>(System.Activator.CreateInstance(requestType) as IDbConnectionFactoryService);
                 }
                 else

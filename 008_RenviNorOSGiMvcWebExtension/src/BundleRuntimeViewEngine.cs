@@ -22,7 +22,8 @@ namespace RenviNor.OSGi.MvcWebExtension {
             BundleRuntime.Instance.Framework.EventManager.AddBundleEventListener(this.OnBundleStateChanged, true);
             BundleRuntime.Instance.Framework.EventManager.AddFrameworkEventListener(this.OnFrameworkEvent);
 
-            BundleRuntime.Instance.Framework.Bundles.ForEach(e => this.CreateViewEngine(e));
+            // Of the bundles already there, only active ones get engines.
+            BundleRuntime.Instance.Framework.Bundles.ForEach(e => { if (e.State == BundleState.Active) this.CreateViewEngine(e); });
         }
 
         private void OnFrameworkEvent(object sender, FrameworkEventArgs e)

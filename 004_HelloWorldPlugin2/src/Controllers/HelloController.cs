@@ -11,7 +11,10 @@ namespace HelloWorldPlugin2.Controllers
         public ActionResult Index()
         {
             MovieList movieList = new MovieList();
-            return View(movieList.GetMovies());
+            lock (movieList.GetMovies())
+            {
+                return View(new List<Movie>(movieList.GetMovies()));
+            }
         }
 
         public ActionResult CreateNew()
@@ -22,8 +25,15 @@ namespace HelloWorldPlugin2.Controllers
 
         public ActionResult SaveNewMovie(Movie movie)
         {
+            if (!ModelState.IsValid)
+            {
+                return View("CreateNew", movie);
+            }
             var movieList = new MovieList();
-            movieList.GetMovies().Add(movie);
+            lock (movieList.GetMovies())
+            {
+                movieList.GetMovies().Add(movie);
+            }
 
             return RedirectToAction("Index");
         }
@@ -44,8 +54,16 @@ namespace HelloWorldPlugin2.Controllers
         [HttpPost]
         public ActionResult EditMovie(Movie movie)
         {
+            if (!ModelState.IsValid)
+            {
+                return View(movie);
+            }
             var movieList = new MovieList().GetMovies();
             var movieInDB = movieList.Find(p => p.Id == movie.Id);
+            if (movieInDB == null)
+            {
+                return HttpNotFound();
+            }
             // Only Name and Rating are copied onto the stored entry.
             movieInDB.Name = movie.Name;
             movieInDB.Rating = movie.Rating;
@@ -55,7 +73,10 @@ namespace HelloWorldPlugin2.Controllers
         }
         public ActionResult DeleteMovie(int id)
         {
-            new MovieList().GetMovies().Remove(new MovieList().GetMovies().Find(p => p.Id == id));
+            lock (new MovieList().GetMovies())
+            {
+                new MovieList().GetMovies().Remove(new MovieList().GetMovies().Find(p => p.Id == id));
+            }
             return RedirectToAction("Index");
         }
     }

@@ -12,11 +12,13 @@ namespace RenviNor.AppCenterPlugin.Model
         public BundleInstallationLock(HttpApplicationState application)
         {
             _application = application;
+            _application.Lock();
             if (_application[QueryProgressService.INSTALLATION_LOCK_NAME] == null)
             {
                 _application[QueryProgressService.INSTALLATION_LOCK_NAME] = 1;
                 _isLocked = true;
             }
+            _application.UnLock();
         }
 
         public static bool IsBundleInstallationInProgress(HttpApplicationState application)

@@ -19,12 +19,18 @@ namespace RenviNor.AppCenterPlugin.Model
 
         public static void ClearProgressItems()
         {
-            _progressItems.Clear();
+            lock (_progressItems)
+            {
+                _progressItems.Clear();
+            }
         }
 
         public static void UpdateProgressItem(ProgressReportItem item)
         {
-            _progressItems.Enqueue(item);
+            lock (_progressItems)
+            {
+                _progressItems.Enqueue(item);
+            }
         }
 
         [WebMethod(EnableSession = true)]
@@ -32,9 +38,12 @@ namespace RenviNor.AppCenterPlugin.Model
         public string QueryProgressItem()
         {
             Queue<ProgressReportItem> temp = new Queue<ProgressReportItem>();
-            while (_progressItems.Count > 0)
+            lock (_progressItems)
             {
-                temp.Enqueue(_progressItems.Dequeue());
+                while (_progressItems.Count > 0)
+                {
+                    temp.Enqueue(_progressItems.Dequeue());
+                }
             }
 
             JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();

@@ -100,7 +100,7 @@ namespace RenviNor.BundleManagementService.BundleRepository
 			{
 				return 1;
 			}
-			return this.Name.CompareTo(d.Name);
+			return string.Compare(this.Name, d.Name);
 		}
 
 		private NetfxVersion builtNetfxVersionField;

@@ -231,12 +231,15 @@ namespace RenviNor.BundleManagementService.Impl
             var installBundles = GetInstalledBundles();
             if (list.Count > 0 && installBundles.Count > 0)
             {
-                list.RemoveAll(item =>
-                    installBundles.Exists(installedBundle =>
-                        installedBundle.SymbolicName.Equals(item.SymbolicName) &&
-                        !(installedBundle.Version.CompareTo(item.Version) < 0)) ||
-                        UpgradePendingEntries.Exists(p=>p.SymbolicName.Equals(item.SymbolicName))
-                );
+                lock (UpgradePendingEntries)
+                {
+                    list.RemoveAll(item =>
+                        installBundles.Exists(installedBundle =>
+                            installedBundle.SymbolicName.Equals(item.SymbolicName) &&
+                            !(new Version(installedBundle.Version).CompareTo(new Version(item.Version)) < 0)) ||
+                            UpgradePendingEntries.Exists(p=>p.SymbolicName.Equals(item.SymbolicName))
+                    );
+                }
                 list.ForEach(item =>
                 {
                     if (installBundles.Find(b => b.SymbolicName.Equals(item.SymbolicName)) != null)
@@ -306,7 +309,7 @@ namespace RenviNor.BundleManagementService.Impl
                 {
                     UpdateInstallationProgress(report, string.Empty,
                         string.Format(Properties.Resources.DependencyResolveFailed, bundle.Name, bundle.Version),
-                        BUNDLES_RESOLVED, false);
+                        BUNDLES_RESOLVED, true);
                 }
             }
             return resolvedBundles;
@@ -380,13 +383,13 @@ namespace RenviNor.BundleManagementService.Impl
                     using (Stream writeStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         int len = 0;
-                        byte[] bytes = new byte[contentLength];
+                        byte[] bytes = new byte[contentLength > 0 ? contentLength : 4096];
                         while ((len = stream.Read(bytes, 0, bytes.Length)) > 0)
                         {
                             writeStream.Write(bytes, 0, len);
                             downloadCount += len;
                             double up = downloadCount;
-                            double do_ = bytes.Length;
+                            double do_ = contentLength > 0 ? contentLength : downloadCount;
                             double speedSub = up / do_;
                             int speed = (int)(speedSub * 100);
                             UpdateInstallationProgress(report, string.Format(
@@ -471,12 +474,15 @@ namespace RenviNor.BundleManagementService.Impl
                             item.Upgraded = true;
                             UpdateInstallationProgress(report, string.Format(Properties.Resources.BundleUpgradedTitle, item.Name, item.Version),
                                 string.Format(Properties.Resources.BundleUpgradedMessage, item.Name, item.Version), progress, false);
-                            UpgradePendingEntries.Add(item);
+                            lock (UpgradePendingEntries)
+                            {
+                                UpgradePendingEntries.Add(item);
+                            }
                         }
                         catch (Exception ex)
                         {
                             UpdateInstallationProgress(report, string.Format(Properties.Resources.BundleUpgradeFailedTitle, item.Name, item.Version),
-                                string.Format(Properties.Resources.BundleUpgradeFailedMessageWithException, item.Name, item.Version, ex.Message), progress, false);
+                                string.Format(Properties.Resources.BundleUpgradeFailedMessageWithException, item.Name, item.Version, ex.Message), progress, true);
                         }
                     }
                     else
@@ -521,7 +527,7 @@ namespace RenviNor.BundleManagementService.Impl
                                     string.Format(Properties.Resources.BundleInstallationFailedTitle, item.Name,
                                         item.Version),
                                     string.Format(Properties.Resources.BundleInstallationFailedMessage, item.Name,
-                                        item.Version), progress, false);
+                                        item.Version), progress, true);
                             }
                         }
                         catch (Exception ex)
@@ -529,7 +535,7 @@ namespace RenviNor.BundleManagementService.Impl
                             UpdateInstallationProgress(report,
                                 string.Format(Properties.Resources.BundleInstallationFailedTitle, item.Name, item.Version),
                                 string.Format(Properties.Resources.BundleInstallationFailedMessageWithException, item.Name,
-                                    item.Version, ex.Message), progress, false);
+                                    item.Version, ex.Message), progress, true);
                         }
                     }
                 }
@@ -575,7 +581,7 @@ namespace RenviNor.BundleManagementService.Impl
                             UpdateInstallationProgress(report,
                              string.Format(Properties.Resources.BundleActivateFailedTitle, item.Name, item.Version),
                              string.Format(Properties.Resources.BundleActivateFailedMessage, item.Name, item.Version, ex.Message),
-                             progress, false);
+                             progress, true);
                         }
                     }
                 }

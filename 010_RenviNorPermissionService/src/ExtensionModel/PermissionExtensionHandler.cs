@@ -74,9 +74,8 @@ namespace RenviNor.PermissionService.ExtensionModel
                 
                 if (topPermissionGroup == null)
                 {
-                    // An invalid top-level node ends the whole method, skipping later nodes as
-                    // well as the reset and the event below.
-                    return;
+                    // An invalid top-level node (a comment, or one lacking Id or Name) is skipped.
+                    continue;
                 }
 
                 AddChildPermissionGroup(extension.Owner, topPermissionGroup, topNode);

@@ -68,9 +68,8 @@ namespace RenviNor.PermissionService.ExtensionModel
             {
                 if (locker.ContainsKey(bundle))
                 {
-                    // This returns the stored list itself, not a copy; changes by the caller alter
-                    // the shared model outside the lock.
-                    return locker[bundle];
+                    // A copy is returned, so later changes to the model do not alter it.
+                    return new List<PermissionGroupData>(locker[bundle]);
                 }
             }
             // An unknown bundle gives a new empty list, never null.

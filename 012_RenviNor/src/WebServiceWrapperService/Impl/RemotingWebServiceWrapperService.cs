@@ -38,8 +38,12 @@ namespace RenviNor.WebServiceWrapperService.Impl {
 				if (locker.TryGetValue(key, out channel)) {
 					throw new Exception(string.Format("There is a registered service[name: {0}, port: {1}]. You need to change another name or port.", name, port));
 				}
-				channel = new HttpServerChannel(name + port.ToString(), port);
-				ChannelServices.RegisterChannel(channel, false);
+				// Services on one port share its channel.
+				_channels.ForEach(p => { if (p.Key.Port == port) channel = p.Value; });
+				if (channel == null) {
+					channel = new HttpServerChannel(name + port.ToString(), port);
+					ChannelServices.RegisterChannel(channel, false);
+				}
 				RemotingConfiguration.RegisterWellKnownServiceType(type, name, deployMode);
 				locker.Add(key, channel);
 			}
@@ -50,8 +54,11 @@ namespace RenviNor.WebServiceWrapperService.Impl {
 				HttpServerChannel channel = null;
 				ServiceKey key = new ServiceKey { Port = port, Name = name };
 				if(locker.TryGetValue(key, out channel)) {
-					ChannelServices.UnregisterChannel(channel);
 					_channels.Remove(key);
+					bool shared = false;
+					_channels.ForEach(p => shared |= p.Value == channel);
+					if (!shared)
+						ChannelServices.UnregisterChannel(channel);
 				}
 			}
 		}
@@ -63,7 +70,8 @@ namespace RenviNor.WebServiceWrapperService.Impl {
 		public void Dispose() {
 			using (var locker = _channels.Lock()) {
 				_channels.ForEach(p => {
-					ChannelServices.UnregisterChannel(p.Value);
+					if (ChannelServices.GetChannel(p.Value.ChannelName) != null)
+						ChannelServices.UnregisterChannel(p.Value);
 				});
 				_channels.Clear();
 			}
