@@ -19,10 +19,10 @@ namespace RenviNor.OpenAPI.Facility
         /// <param name="password">压缩加密密码</param>
         public static void ZipFiles(string inputFolderPath, string outputPathAndFile, string password)
         {
-            ArrayList ar = GenerateFileList(inputFolderPath); //生成文件集合 
-            int TrimLength = (Directory.GetParent(inputFolderPath)).ToString().Length;
+            ArrayList fileList = GenerateFileList(inputFolderPath); //生成文件集合 
+            int trimLength = (Directory.GetParent(inputFolderPath)).ToString().Length;
             //计算路径长度 
-            TrimLength++; //减去父文件夹的长度 
+            trimLength++; //减去父文件夹的长度 
             FileStream ostream;
             byte[] obuffer;
             string outPath = Path.Combine(inputFolderPath, outputPathAndFile);
@@ -32,13 +32,13 @@ namespace RenviNor.OpenAPI.Facility
                     oZipStream.Password = password;
                 oZipStream.SetLevel(9); //设置压缩级别
                 ZipEntry oZipEntry;
-                foreach (string Fil in ar) //遍历文件集合 
+                foreach (string file in fileList) //遍历文件集合 
                 {
-                    oZipEntry = new ZipEntry(Fil.Remove(0, TrimLength));//去掉父路径，生成新的文件相对路径。 
+                    oZipEntry = new ZipEntry(file.Remove(0, trimLength));//去掉父路径，生成新的文件相对路径。 
                     oZipStream.PutNextEntry(oZipEntry); //创建zip实体。 
-                    if (!Fil.EndsWith("/"))
+                    if (!file.EndsWith("/"))
                     {
-                        using (ostream = File.OpenRead(Fil)) //读取 
+                        using (ostream = File.OpenRead(file)) //读取 
                         {
                             obuffer = new byte[ostream.Length];
                             ostream.Read(obuffer, 0, obuffer.Length);
@@ -55,29 +55,29 @@ namespace RenviNor.OpenAPI.Facility
         /// <summary>
         /// 生成一个文件集合。
         /// </summary>
-        /// <param name="Dir">文件路径</param>
+        /// <param name="folder">文件路径</param>
         /// <returns></returns>
-        private static ArrayList GenerateFileList(string Dir)
+        private static ArrayList GenerateFileList(string folder)
         {
-            ArrayList fils = new ArrayList();
-            bool Empty = true;
-            foreach (string file in Directory.GetFiles(Dir)) //添加文件到集合 
+            ArrayList files = new ArrayList();
+            bool empty = true;
+            foreach (string file in Directory.GetFiles(folder)) //添加文件到集合 
             {
-                fils.Add(file);
-                Empty = false;
+                files.Add(file);
+                empty = false;
             }
-            if (Empty && Directory.GetDirectories(Dir).Length == 0) //判断访问路径是否为非空 
+            if (empty && Directory.GetDirectories(folder).Length == 0) //判断访问路径是否为非空 
             {
-                fils.Add(Dir + "/");
+                files.Add(folder + "/");
             }
-            foreach (string dirs in Directory.GetDirectories(Dir)) //遍历文件夹， 
+            foreach (string directory in Directory.GetDirectories(folder)) //遍历文件夹， 
             {
-                foreach (object obj in GenerateFileList(dirs)) //递归 
+                foreach (object obj in GenerateFileList(directory)) //递归 
                 {
-                    fils.Add(obj);
+                    files.Add(obj);
                 }
             }
-            return fils; //返回文件集合 
+            return files; //返回文件集合 
         }
 
         /// <summary>
@@ -90,25 +90,24 @@ namespace RenviNor.OpenAPI.Facility
         /// <returns>最后一个解压出的文件所在的目录。</returns>
         public static string UnZipFiles(string zipPathAndFile, string outputFolder, string password, bool deleteZipFile)
         {
-            ZipInputStream s = new ZipInputStream(File.OpenRead(zipPathAndFile));
+            ZipInputStream zipStream = new ZipInputStream(File.OpenRead(zipPathAndFile));
             string directoryName = string.Empty;
             try
             {
-                s.Password = password;//设置密码
+                zipStream.Password = password;//设置密码
                 ZipEntry theEntry;
-                while ((theEntry = s.GetNextEntry()) != null)
+                while ((theEntry = zipStream.GetNextEntry()) != null)
                 {
-                    string directoryName2 = outputFolder;
                     string fileName = Path.GetFileName(theEntry.Name);
-                    if (directoryName2 != "")
+                    if (outputFolder != "")
                     {
-                        Directory.CreateDirectory(directoryName2);
+                        Directory.CreateDirectory(outputFolder);
                     }
                     if (fileName != String.Empty && theEntry.Name.IndexOf(".ini") < 0)
                     {
-                        string fullPath = directoryName2 + "\\" + theEntry.Name;
+                        string fullPath = outputFolder + "\\" + theEntry.Name;
                         fullPath = fullPath.Replace("\\ ", "\\");
-                        if (!IsInsideFolder(directoryName2, fullPath))
+                        if (!IsInsideFolder(outputFolder, fullPath))
                         {
                             continue;
                         }
@@ -124,7 +123,7 @@ namespace RenviNor.OpenAPI.Facility
                             byte[] data = new byte[2048];
                             while (true)
                             {
-                                size = s.Read(data, 0, data.Length);
+                                size = zipStream.Read(data, 0, data.Length);
                                 if (size > 0)
                                 {
                                     streamWriter.Write(data, 0, size);
@@ -144,7 +143,7 @@ namespace RenviNor.OpenAPI.Facility
             }
             finally
             {
-                s.Close();
+                zipStream.Close();
             }
             if (deleteZipFile)
             {

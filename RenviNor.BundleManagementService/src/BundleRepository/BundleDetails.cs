@@ -91,16 +91,16 @@ namespace RenviNor.BundleManagementService.BundleRepository
 			{
 				return 1;
 			}
-			BundleDetails d = obj as BundleDetails;
-			if (this.HasNewVersion && !d.HasNewVersion)
+			BundleDetails other = obj as BundleDetails;
+			if (this.HasNewVersion && !other.HasNewVersion)
 			{
 				return -1;
 			}
-			if (!this.HasNewVersion && d.HasNewVersion)
+			if (!this.HasNewVersion && other.HasNewVersion)
 			{
 				return 1;
 			}
-			return string.Compare(this.Name, d.Name);
+			return string.Compare(this.Name, other.Name);
 		}
 
 		private NetfxVersion builtNetfxVersionField;

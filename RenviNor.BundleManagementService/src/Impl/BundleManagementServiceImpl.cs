@@ -22,7 +22,7 @@ namespace RenviNor.BundleManagementService.Impl
         const string STR_BUNDLE_SAVED_FILENAME_TEMPLATE = "\\{0}_{1}.zip";
 
         private const String EXTENSION_POINT_BUNDLE_MANAGEMENT_OPTIONS = "RenviNor.BundleManagementOptions";
-        private const int BUNDLES_SUBMITED = 5;
+        private const int BUNDLES_SUBMITTED = 5;
         private const int BUNDLES_RESOLVED = 10;
         private const int BUNDLES_DOWNLOADED = 70;
         private const int BUNDLES_INSTALLED = 90;
@@ -57,26 +57,26 @@ namespace RenviNor.BundleManagementService.Impl
         {
             return
                 Bundle.Context.GetBundleByID(bundleID).BundleType == BundleType.Plugin
-                && AccquireOption(bundleID, BundleManagementOption.AllowToStopped);
+                && AcquireOption(bundleID, BundleManagementOption.AllowToStopped);
         }
 
         public bool IsBundleAllowedToUninstall(long bundleID)
         {
-            return AccquireOption(bundleID, BundleManagementOption.AllowToUninstalled);
+            return AcquireOption(bundleID, BundleManagementOption.AllowToUninstalled);
         }
 
         public bool IsBundleAllowedToStart(long bundleID)
         {
             return
                 Bundle.Context.GetBundleByID(bundleID).BundleType == BundleType.Plugin
-                && AccquireOption(bundleID, BundleManagementOption.AllowToStarted);
+                && AcquireOption(bundleID, BundleManagementOption.AllowToStarted);
         }
 
         #endregion
 
         #region private routines
 
-        private bool AccquireOption(long bundleID, BundleManagementOption option)
+        private bool AcquireOption(long bundleID, BundleManagementOption option)
         {
             using (var locker = _bundleManagementOptions.Lock())
             {
@@ -98,7 +98,7 @@ namespace RenviNor.BundleManagementService.Impl
                 }
                 else
                 {
-                    ConvertExtensionToBUndlemanagementOptions(e.Extension);
+                    ConvertExtensionToBundleManagementOptions(e.Extension);
                 }
             }
         }
@@ -109,11 +109,11 @@ namespace RenviNor.BundleManagementService.Impl
             var extensions = Bundle.Context.GetExtensions(EXTENSION_POINT_BUNDLE_MANAGEMENT_OPTIONS);
             foreach (var extension in extensions)
             {
-                ConvertExtensionToBUndlemanagementOptions(extension);
+                ConvertExtensionToBundleManagementOptions(extension);
             }
         }
 
-        private void ConvertExtensionToBUndlemanagementOptions(Extension extension)
+        private void ConvertExtensionToBundleManagementOptions(Extension extension)
         {
             if (extension == null) return;
             foreach (XmlNode node in extension.Data)
@@ -224,17 +224,15 @@ namespace RenviNor.BundleManagementService.Impl
 
         public List<BundleDetails> GetRepositoryBundles()
         {
-            var bundleRepositories = new BundleDetails[] { };
             var repository = new BundleRepositoryBrowserService();
-            bundleRepositories = repository.GetAllBundles();
-            var list = new List<BundleDetails>(bundleRepositories);
-            var installBundles = GetInstalledBundles();
-            if (list.Count > 0 && installBundles.Count > 0)
+            var list = new List<BundleDetails>(repository.GetAllBundles());
+            var installedBundles = GetInstalledBundles();
+            if (list.Count > 0 && installedBundles.Count > 0)
             {
                 lock (UpgradePendingEntries)
                 {
                     list.RemoveAll(item =>
-                        installBundles.Exists(installedBundle =>
+                        installedBundles.Exists(installedBundle =>
                             installedBundle.SymbolicName.Equals(item.SymbolicName) &&
                             !(new Version(installedBundle.Version).CompareTo(new Version(item.Version)) < 0)) ||
                             UpgradePendingEntries.Exists(p=>p.SymbolicName.Equals(item.SymbolicName))
@@ -242,7 +240,7 @@ namespace RenviNor.BundleManagementService.Impl
                 }
                 list.ForEach(item =>
                 {
-                    if (installBundles.Find(b => b.SymbolicName.Equals(item.SymbolicName)) != null)
+                    if (installedBundles.Find(b => b.SymbolicName.Equals(item.SymbolicName)) != null)
                     {
                         item.HasNewVersion = true;
                     }
@@ -284,10 +282,10 @@ namespace RenviNor.BundleManagementService.Impl
             {
                 UpdateInstallationProgress(report, Properties.Resources.SubmitInstallationTaskTitle,
                     string.Format(Properties.Resources.SubmitInstallationTaskMessage, requestBundles.Count),
-                    BUNDLES_SUBMITED, false);
-                var resolvedBundles = ResolvedRequestBundles(requestBundles, report);
+                    BUNDLES_SUBMITTED, false);
+                var resolvedBundles = ResolveRequestBundles(requestBundles, report);
                 var bundleInstallationEntries = DownloadResolvedBundles(resolvedBundles, report);
-                Format(requestBundles, bundleInstallationEntries);
+                MarkUpgrades(requestBundles, bundleInstallationEntries);
                 InstallBundles(bundleInstallationEntries, report);
                 StartBundles(bundleInstallationEntries, report);
                 UpdateInstallationProgress(report, Properties.Resources.InstallationCompletedTitle,
@@ -296,7 +294,7 @@ namespace RenviNor.BundleManagementService.Impl
             }
         }
 
-        private List<ResolvedBundle> ResolvedRequestBundles(List<RequestBundle> requestBundles, IInstallationProgressReport report)
+        private List<ResolvedBundle> ResolveRequestBundles(List<RequestBundle> requestBundles, IInstallationProgressReport report)
         {
             var resolvedBundles = ResolvedBundle(GetInstalledBundles(), requestBundles);
             UpdateInstallationProgress(report, Properties.Resources.DependencyResolveTitle,
@@ -378,7 +376,7 @@ namespace RenviNor.BundleManagementService.Impl
             long downloadCount = 0;
             using (WebClient client = new WebClient())
             {
-                using (var stream = client.OpenRead(new Uri(downloadUrl)))
+                using (var stream = client.OpenRead(url))
                 {
                     using (Stream writeStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
@@ -388,13 +386,11 @@ namespace RenviNor.BundleManagementService.Impl
                         {
                             writeStream.Write(bytes, 0, len);
                             downloadCount += len;
-                            double up = downloadCount;
-                            double do_ = contentLength > 0 ? contentLength : downloadCount;
-                            double speedSub = up / do_;
-                            int speed = (int)(speedSub * 100);
+                            double total = contentLength > 0 ? contentLength : downloadCount;
+                            int percentage = (int)(downloadCount / total * 100);
                             UpdateInstallationProgress(report, string.Format(
-                                    Properties.Resources.BundleDownloadProgressMessage, name, version, speed),
-                                string.Empty, progress + speed * step / 100, false);
+                                    Properties.Resources.BundleDownloadProgressMessage, name, version, percentage),
+                                string.Empty, progress + percentage * step / 100, false);
                         }
                         writeStream.Close();
                     }
@@ -418,7 +414,7 @@ namespace RenviNor.BundleManagementService.Impl
             }
         }
 
-        private void Format(List<RequestBundle> requestBundles, List<BundleInstallationEntry> bundleInstallationEntries)
+        private void MarkUpgrades(List<RequestBundle> requestBundles, List<BundleInstallationEntry> bundleInstallationEntries)
         {
             var localBundles = GetLocalBundles();
             bundleInstallationEntries.ForEach((entry) =>
@@ -557,7 +553,7 @@ namespace RenviNor.BundleManagementService.Impl
                 for (var i = 0; i < bundleInstallationEntries.Count; i++)
                 {
                     item = bundleInstallationEntries[i];
-                    if (!item.Upgraded && item.InstalledBundle != null && item.InstalledBundle != null)
+                    if (!item.Upgraded && item.InstalledBundle != null)
                     {
                         progress = (i == bundleInstallationEntries.Count - 1) ? BUNDLES_STARTED : BUNDLES_INSTALLED +
                                (i + 1) * step;
