@@ -58,7 +58,7 @@ namespace RenviNor.AppCenterPlugin
                 && Activator.BundleManagementService.IsBundleAllowedToStop(bundle.BundleID);
         }
 
-        public static bool CanBeStaredOrStopped(IBundle bundle)
+        public static bool CanBeStartedOrStopped(IBundle bundle)
         {
             return CanBeStarted(bundle) || CanBeStopped(bundle);
         }
@@ -227,10 +227,10 @@ namespace RenviNor.AppCenterPlugin
         {
             if (e.CommandName == COMMAND_UNINSTALL || e.CommandName == COMMAND_START || e.CommandName == COMMAND_STOP)
             {
-                ImageButton imgbtnSubmit = e.CommandSource as ImageButton;
-                GridViewRow gvr = imgbtnSubmit.NamingContainer as GridViewRow;
-                IOrderedDictionary idc = GridView_applicationInfo.DataKeys[gvr.RowIndex].Values;
-                long bundleID = long.Parse(idc[0].ToString());
+                ImageButton imageButton = e.CommandSource as ImageButton;
+                GridViewRow row = imageButton.NamingContainer as GridViewRow;
+                IOrderedDictionary dataKeys = GridView_applicationInfo.DataKeys[row.RowIndex].Values;
+                long bundleID = long.Parse(dataKeys[0].ToString());
                 IBundleManagementService bundleManagementService = Activator.BundleManagementService;
                 if (bundleManagementService == null)
                 {

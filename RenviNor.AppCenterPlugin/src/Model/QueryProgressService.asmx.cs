@@ -47,8 +47,7 @@ namespace RenviNor.AppCenterPlugin.Model
             }
 
             JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
-            string result = jsonSerializer.Serialize(temp.ToArray());
-            return result;
+            return jsonSerializer.Serialize(temp.ToArray());
         }
     }
 }
