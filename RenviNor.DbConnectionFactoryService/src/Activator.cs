@@ -81,7 +81,7 @@ namespace RenviNor.DbConnectionFactoryService
                 // does not load.
                 if (requestType != null && typeof(IDbConnectionFactoryService).IsAssignableFrom(requestType))
                 {
-                    Context.AddService<IDbConnectionFactoryService>(System.Activator.CreateInstance(requestType) as IDbConnectionFactoryService);
+                    Context.AddService<IDbConnectionFactoryService>(System.Activator.CreateInstance(requestType));
                 }
                 else
                 { 

@@ -23,7 +23,7 @@ namespace RenviNor.DbConnectionFactoryService
         /// </summary>
         public const string DbConnectionString = "DbConnectionString";
 
-        public IConfigurationService ConfigationService
+        public IConfigurationService ConfigurationService
         {
             get
             {
@@ -44,7 +44,7 @@ namespace RenviNor.DbConnectionFactoryService
         {
             // Missing setting defaults to an empty string, which the check in Create(string) then
             // rejects.
-            string connectionString = ConfigationService.Get(Activator.Bundle, SqlServerConnectionFactoryService.DbConnectionString, string.Empty);
+            string connectionString = ConfigurationService.Get(Activator.Bundle, SqlServerConnectionFactoryService.DbConnectionString, string.Empty);
             return this.Create(connectionString);
         }
 
@@ -54,8 +54,7 @@ namespace RenviNor.DbConnectionFactoryService
             AssertUtility.ArgumentHasText(connectionString, "connection string");
 
             // The connection is returned unopened; the caller opens and disposes it.
-            System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(connectionString);
-            return connection;
+            return new System.Data.SqlClient.SqlConnection(connectionString);
         }
     }
 
@@ -63,7 +62,7 @@ namespace RenviNor.DbConnectionFactoryService
     {
         public override DbConnection Create()
         {
-            string connectionString = ConfigationService.Get(Activator.Bundle, SqlCeConnectionFactoryService.DbConnectionString, string.Empty);            
+            string connectionString = ConfigurationService.Get(Activator.Bundle, SqlCeConnectionFactoryService.DbConnectionString, string.Empty);            
             return this.Create(connectionString);
         }
 
@@ -73,8 +72,7 @@ namespace RenviNor.DbConnectionFactoryService
 
             // Embedded edition; the connection is returned unopened, like the full SQL Server
             // factory.
-            System.Data.SqlServerCe.SqlCeConnection connection = new System.Data.SqlServerCe.SqlCeConnection(connectionString);
-            return connection;
+            return new System.Data.SqlServerCe.SqlCeConnection(connectionString);
         }
     }
 }
