@@ -26,12 +26,12 @@ namespace RenviNor.OSGi.MvcWebExtension {
 
         public BundleViewEngine(IBundle bundle) {
             this.Bundle = bundle;
-            String absolutePathOfBundle = MapPathReverse(bundle.Location);
+            String virtualPathOfBundle = MapPathReverse(bundle.Location);
 
             // Union keeps the default locations and drops duplicates, with bundle folders searched
             // after them.
-            this.ViewLocationFormats = this.ViewLocationFormats.Union(new string[] { absolutePathOfBundle + @"/Views/{1}/{0}.cshtml", absolutePathOfBundle + @"/Views/Shared/{0}.cshtml" }).ToArray();
-            this.PartialViewLocationFormats = this.PartialViewLocationFormats.Union(new string[] { absolutePathOfBundle + @"/Views/{1}/Partials/{0}.cshtml", absolutePathOfBundle + @"/Views/Shared/Partials/{0}.cshtml" }).ToArray();
+            this.ViewLocationFormats = this.ViewLocationFormats.Union(new string[] { virtualPathOfBundle + @"/Views/{1}/{0}.cshtml", virtualPathOfBundle + @"/Views/Shared/{0}.cshtml" }).ToArray();
+            this.PartialViewLocationFormats = this.PartialViewLocationFormats.Union(new string[] { virtualPathOfBundle + @"/Views/{1}/Partials/{0}.cshtml", virtualPathOfBundle + @"/Views/Shared/Partials/{0}.cshtml" }).ToArray();
         }
 
         public override ViewEngineResult FindView(ControllerContext controllerContext, string viewName, string masterName, bool useCache) {

@@ -32,8 +32,7 @@ namespace RenviNor.OSGi
             {
                 // Entries are comma-separated. Blank or whitespace-only entries are dropped by
                 // AddGlobalAssemblyPath.
-                string[] paths = value.Split(',');
-                foreach (string path in paths)
+                foreach (string path in value.Split(','))
                 {
                     AddGlobalAssemblyPath(path);
                 }
@@ -105,7 +104,7 @@ namespace RenviNor.OSGi
                                                   assemblyName.FullName,
                                                   assemblyName.Version,
                                                   destAssemblyName.FullName,
-                                                  destAssemblyName.Version.ToString()));
+                                                  destAssemblyName.Version));
                 return Assembly.Load(destAssemblyName);
             }
             // Null means no recorded assembly has that name.
