@@ -28,11 +28,11 @@ namespace RenviNor.PermissionService.ExtensionModel
         public PermissionExtensionHandler(IBundleContext context)
         {
             _context = context;
-            InitialzieExtensions();
+            InitializeExtensions();
             _context.ExtensionChanged += OnExtensionChanged;
         }
 
-        public void InitialzieExtensions()
+        public void InitializeExtensions()
         {
             var extensions = _context.GetExtensions(PermissionExtensionPoint);
 

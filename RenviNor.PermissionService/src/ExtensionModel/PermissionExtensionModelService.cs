@@ -82,8 +82,8 @@ namespace RenviNor.PermissionService.ExtensionModel
             {
                 if (locker.ContainsKey(bundle))
                 {
-                    // As with groups, the stored list is returned directly and the lock ends once
-                    // the method returns.
+                    // Unlike groups, the stored list is returned directly: it is only ever replaced,
+                    // never changed in place.
                     return locker[bundle];
                 }                
             }

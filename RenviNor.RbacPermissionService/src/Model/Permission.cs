@@ -33,9 +33,9 @@ namespace RenviNor.RbacPermissionService.Model
         /// </summary>
         public override int GetHashCode()
         {
-            var id = String.IsNullOrEmpty(Id) ? 0 : Id.GetHashCode();
-            var bsid = String.IsNullOrEmpty(BundleSymbolicName) ? 0 : BundleSymbolicName.GetHashCode(); ;
-            return id ^ bsid;
+            var idHash = String.IsNullOrEmpty(Id) ? 0 : Id.GetHashCode();
+            var bundleSymbolicNameHash = String.IsNullOrEmpty(BundleSymbolicName) ? 0 : BundleSymbolicName.GetHashCode();
+            return idHash ^ bundleSymbolicNameHash;
         }
 
     }

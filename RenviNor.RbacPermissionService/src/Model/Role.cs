@@ -72,8 +72,7 @@ namespace RenviNor.RbacPermissionService.Model
         }
         public override int GetHashCode()
         {
-            var result = Id.GetHashCode();
-            return result;
+            return Id.GetHashCode();
         }
     }
 }
