@@ -24,8 +24,8 @@ namespace RenviNor.WebServiceWrapperService {
 		private List<WebServiceData> BuildWebServiceDatas(Extension extension) {
 			if (extension == null || extension.Data == null || extension.Data.Count == 0)
 				return null;
-			WebServiceData webSerDataItem = null;
-			List<WebServiceData> webSerDatas = new List<WebServiceData>();
+			WebServiceData webServiceData = null;
+			List<WebServiceData> webServiceDatas = new List<WebServiceData>();
 			foreach (XmlNode node in extension.Data) {
 				if (node is XmlComment || node.Attributes == null)
 					continue;
@@ -38,41 +38,41 @@ namespace RenviNor.WebServiceWrapperService {
 					FileLogUtility.Error(string.Format("Wrap ther service failed for bundle '{0}, {1}' since the {2} attribute of service is not specified.", extension.Owner.SymbolicName, extension.Owner.Version, WEBSERVICE_ATTR_TYPE));
 					continue;
 				}
-				string t = node.Attributes[WEBSERVICE_ATTR_TYPE].Value.Trim();
+				string typeName = node.Attributes[WEBSERVICE_ATTR_TYPE].Value.Trim();
 				try {
-					type = extension.Owner.LoadClass(t);
+					type = extension.Owner.LoadClass(typeName);
 				}
 				catch (Exception ex) {
-					FileLogUtility.Error(string.Format("Wrap ther service failed for bundle '{0}, {1}' since the exceptio occurs when loading type '{2}'. The exception is: {3}.", extension.Owner.SymbolicName, extension.Owner.Version, t, ex.Message));
+					FileLogUtility.Error(string.Format("Wrap ther service failed for bundle '{0}, {1}' since the exceptio occurs when loading type '{2}'. The exception is: {3}.", extension.Owner.SymbolicName, extension.Owner.Version, typeName, ex.Message));
 					FileLogUtility.Error(ex);
 					continue;
 				}
 				if (type == null) {
-					FileLogUtility.Error(string.Format("Wrap ther service failed for bundle '{0}, {1}' since the specified {2} '{3}' of service can not be loaded.", extension.Owner.SymbolicName, extension.Owner.Version, WEBSERVICE_ATTR_TYPE, t));
+					FileLogUtility.Error(string.Format("Wrap ther service failed for bundle '{0}, {1}' since the specified {2} '{3}' of service can not be loaded.", extension.Owner.SymbolicName, extension.Owner.Version, WEBSERVICE_ATTR_TYPE, typeName));
 					continue;
 				}
-				int port = 9090;
+				int port = RemotingWebServiceWrapperService.DEFAULT_PORT;
 				if (node.Attributes[WEBSERVICE_ATTR_PORT] != null && !string.IsNullOrEmpty(node.Attributes[WEBSERVICE_ATTR_PORT].Value)) {
 					if (!int.TryParse(node.Attributes[WEBSERVICE_ATTR_PORT].Value.Trim(), out port)) {
 						FileLogUtility.Error(string.Format("Wrap ther service failed for bundle '{0}, {1}' since the {2} attribute of service must be a number.", extension.Owner.SymbolicName, extension.Owner.Version, WEBSERVICE_ATTR_PORT));
 						continue;
 					}
 				}
-				webSerDataItem = new WebServiceData { Owner = extension.Owner, Port = port, Name = node.Attributes[WEBSERVICE_ATTR_NAME].Value.Trim(), Type = type };
+				webServiceData = new WebServiceData { Owner = extension.Owner, Port = port, Name = node.Attributes[WEBSERVICE_ATTR_NAME].Value.Trim(), Type = type };
 				if (node.Attributes[WEBSERVICE_ATTR_MODE] != null && !string.IsNullOrEmpty(node.Attributes[WEBSERVICE_ATTR_MODE].Value)) {
 					try {
-						webSerDataItem.Mode = (WellKnownObjectMode)Enum.Parse(typeof(WellKnownObjectMode), node.Attributes[WEBSERVICE_ATTR_MODE].Value.Trim());
+						webServiceData.Mode = (WellKnownObjectMode)Enum.Parse(typeof(WellKnownObjectMode), node.Attributes[WEBSERVICE_ATTR_MODE].Value.Trim());
 					}
 					catch {
-						webSerDataItem.Mode = WellKnownObjectMode.Singleton;
+						webServiceData.Mode = WellKnownObjectMode.Singleton;
 						FileLogUtility.Warn(string.Format("Wrap ther service Singleton mode for bundle '{0}, {1}' since specified {2} '{3}' is not a validate value.", extension.Owner.SymbolicName, extension.Owner.Version, WEBSERVICE_ATTR_MODE, node.Attributes[WEBSERVICE_ATTR_MODE].Value.Trim()));
 					}
 				}
 				else
-					webSerDataItem.Mode = WellKnownObjectMode.Singleton;
-				webSerDatas.Add(webSerDataItem);
+					webServiceData.Mode = WellKnownObjectMode.Singleton;
+				webServiceDatas.Add(webServiceData);
 			}
-			return webSerDatas;
+			return webServiceDatas;
 		}
 
 		private void WrapWebService(List<WebServiceData> webServiceDatas) {
